@@ -1,0 +1,6 @@
+namespace Common.Service.Models.SoftDelete;
+
+public interface ISoftDelete
+{
+    bool IsDelete { get; set; }
+}
