@@ -199,6 +199,11 @@ namespace Common.Service.Service
                 setters.SetProperty(entity => entity.IsEnable, isEnable));
         }
 
+        private static Expression<Func<Entity, bool>> BuildKeyPredicate(List<string> keyValues)
+        {
+            return e => keyValues.Contains(e.Id!);
+        }
+
         private static Expression<Func<Entity, bool>> MapPredicate(Expression<Func<Dto, bool>> whereExpressionDto)
         {
             return MapperHelper.Map<Expression<Func<Entity, bool>>>(whereExpressionDto);

@@ -1,6 +1,5 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using Common.EntityFramework.Extensions;
 using Common.EntityFramework.Services.Interfaces;
 using Common.NETCore;
 using Common.NETCore.Helpers;
@@ -610,6 +609,26 @@ namespace Common.Service.Service
             var dto = await FirstOrDefaultAsync(keyValue).ConfigureAwait(false);
             Guard.NotNull(dto);
             return await DeleteAsync(dto).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// 批量根据主键删除Entity
+        /// </summary>
+        /// <param name="keyValues">主键集合</param>
+        /// <returns>删除成功的条数</returns>
+        public virtual int Delete(List<string> keyValues)
+        {
+            return Delete(e => keyValues.Contains(e.Id!));
+        }
+
+        /// <summary>
+        /// 批量根据主键删除Entity
+        /// </summary>
+        /// <param name="keyValues">主键集合</param>
+        /// <returns>删除成功的条数</returns>
+        public virtual Task<int> DeleteAsync(List<string> keyValues)
+        {
+            return DeleteAsync(e => keyValues.Contains(e.Id!));
         }
 
         /// <summary>
