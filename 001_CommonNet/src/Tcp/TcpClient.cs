@@ -152,7 +152,7 @@ public class TcpClient : IDisposable
         // BeginConnect plus its wait handle gives the blocking connect a timeout; with
         // ConnectTimeout of -1, WaitOne waits indefinitely.
         var result = Client.BeginConnect(RemoteEndPoint, null, null);
-        using var wait = result.AsyncWaitHandle;
+        var wait = result.AsyncWaitHandle;
         if (!wait.WaitOne(ConnectTimeout, true))
         {
             // On timeout the pending attempt is dropped by calling Disconnect before throwing.

@@ -107,7 +107,7 @@ namespace Common.Net.Udp
             Client.TryEnableDontFragment();
 
             var handle = Client.BeginConnect(RemoteEndPoint, null, null);
-            using var waitHandle = handle.AsyncWaitHandle;
+            var waitHandle = handle.AsyncWaitHandle;
             if (!waitHandle.WaitOne(ConnectTimeout, true))
             {
                 Disconnect();
