@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Common.NETCore;
 using Common.Service.Pager.Models;
 
@@ -7,6 +8,7 @@ namespace Common.Service.Pager.Helper
 {
     /// <summary>
     /// SQL 解析模式
+    /// 筛选值以 {n} 占位并按序放入 parameters（可交给 FromSqlRaw 等执行），字段名只接受标识符
     /// </summary>
     public static class SqlHelper
     {
@@ -15,14 +17,15 @@ namespace Common.Service.Pager.Helper
         /// </summary>
         /// <param name="query">查询实体</param>
         /// <param name="wheres">筛选条件</param>
-        public static string ParserWheres(string query, IEnumerable<Where> wheres)
+        /// <param name="parameters">参数值</param>
+        public static string ParserWheres(string query, IEnumerable<Where> wheres, List<object> parameters)
         {
             if (!wheres.Any())
             {
                 return query;
             }
 
-            var filters = ParserWheres(wheres);
+            var filters = ParserWheres(wheres, parameters);
             query = $"SELECT * FROM ({query}) {filters}";
 
             return query;
@@ -32,9 +35,10 @@ namespace Common.Service.Pager.Helper
         /// 数据库查询条件
         /// </summary>
         /// <param name="wheres">筛选条件</param>
-        public static string ParserWheres(IEnumerable<Where> wheres)
+        /// <param name="parameters">参数值</param>
+        public static string ParserWheres(IEnumerable<Where> wheres, List<object> parameters)
         {
-            var filters = ParseWhereLogic(wheres);
+            var filters = ParseWhereLogic(wheres, parameters);
 
             return $"WHERE {filters}";
         }
@@ -43,13 +47,14 @@ namespace Common.Service.Pager.Helper
         /// 解析查询逻辑
         /// </summary>
         /// <param name="wheres">筛选条件</param>
-        public static string ParseWhereLogic(IEnumerable<Where> wheres)
+        /// <param name="parameters">参数值</param>
+        public static string ParseWhereLogic(IEnumerable<Where> wheres, List<object> parameters)
         {
             var builder = new StringBuilder();
             foreach (var @where in wheres)
             {
                 var logic = where.Logic == WhereLogic.And ? " AND " : " OR ";
-                var value = ParseWhereOperator(@where);
+                var value = ParseWhereOperator(@where, parameters);
                 if (builder.Length == 0)
                 {
                     builder.Append(value);
@@ -68,30 +73,32 @@ namespace Common.Service.Pager.Helper
         /// 解析查询方式
         /// </summary>
         /// <param name="where">筛选条件</param>
-        public static string ParseWhereOperator(Where @where)
+        /// <param name="parameters">参数值</param>
+        public static string ParseWhereOperator(Where @where, List<object> parameters)
         {
             Guard.NotNull(where.Field);
             Guard.NotNull(where.Value);
+            CheckField(@where.Field);
 
             return @where.Operator switch
             {
-                WhereOperator.Equal => $"{@where.Field} = {@where.Value}",
-                WhereOperator.NotEqual => $"{@where.Field} != {@where.Value}",
-                WhereOperator.Greater => $"{@where.Field} > {@where.Value}",
-                WhereOperator.GreaterEqual => $"{@where.Field} >= {@where.Value}",
-                WhereOperator.Less => $"{@where.Field} < {@where.Value}",
-                WhereOperator.LessEqual => $"{@where.Field} <= {@where.Value}",
-                WhereOperator.Contains => $"{@where.Field} LIKE '%{EscapeLikeValue(@where.Value)}%'",
-                WhereOperator.StartsWith => $"{@where.Field} LIKE '{EscapeLikeValue(@where.Value)}%'",
-                WhereOperator.EndsWith => $"{@where.Field} LIKE '%{EscapeLikeValue(@where.Value)}'",
-                WhereOperator.In => ParseInOperator(@where),
-                WhereOperator.NotIn => ParseNotInOperator(@where),
-                WhereOperator.Between => ParseBetweenOperator(@where),
+                WhereOperator.Equal => $"{@where.Field} = {AddParameter(parameters, @where.Value)}",
+                WhereOperator.NotEqual => $"{@where.Field} != {AddParameter(parameters, @where.Value)}",
+                WhereOperator.Greater => $"{@where.Field} > {AddParameter(parameters, @where.Value)}",
+                WhereOperator.GreaterEqual => $"{@where.Field} >= {AddParameter(parameters, @where.Value)}",
+                WhereOperator.Less => $"{@where.Field} < {AddParameter(parameters, @where.Value)}",
+                WhereOperator.LessEqual => $"{@where.Field} <= {AddParameter(parameters, @where.Value)}",
+                WhereOperator.Contains => $"{@where.Field} LIKE {AddParameter(parameters, $"%{@where.Value}%")}",
+                WhereOperator.StartsWith => $"{@where.Field} LIKE {AddParameter(parameters, $"{@where.Value}%")}",
+                WhereOperator.EndsWith => $"{@where.Field} LIKE {AddParameter(parameters, $"%{@where.Value}")}",
+                WhereOperator.In => ParseInOperator(@where, parameters),
+                WhereOperator.NotIn => ParseNotInOperator(@where, parameters),
+                WhereOperator.Between => ParseBetweenOperator(@where, parameters),
                 _ => throw new NotImplementedException("不支持此操作"),
             };
         }
 
-        static string ParseInOperator(Where @where)
+        static string ParseInOperator(Where @where, List<object> parameters)
         {
             var values = SplitValues(@where.Value);
             if (values.Length == 0)
@@ -99,10 +106,10 @@ namespace Common.Service.Pager.Helper
                 return "1=0";
             }
 
-            return $"{@where.Field} IN ({string.Join(", ", values)})";
+            return $"{@where.Field} IN ({string.Join(", ", values.Select(value => AddParameter(parameters, value)))})";
         }
 
-        static string ParseNotInOperator(Where @where)
+        static string ParseNotInOperator(Where @where, List<object> parameters)
         {
             var values = SplitValues(@where.Value);
             if (values.Length == 0)
@@ -110,10 +117,10 @@ namespace Common.Service.Pager.Helper
                 return "1=1";
             }
 
-            return $"{@where.Field} NOT IN ({string.Join(", ", values)})";
+            return $"{@where.Field} NOT IN ({string.Join(", ", values.Select(value => AddParameter(parameters, value)))})";
         }
 
-        static string ParseBetweenOperator(Where @where)
+        static string ParseBetweenOperator(Where @where, List<object> parameters)
         {
             var values = SplitValues(@where.Value);
             if (values.Length != 2)
@@ -121,7 +128,7 @@ namespace Common.Service.Pager.Helper
                 throw new NotImplementedException("Between 参数错误");
             }
 
-            return $"{@where.Field} BETWEEN {values[0]} AND {values[1]}";
+            return $"{@where.Field} BETWEEN {AddParameter(parameters, values[0])} AND {AddParameter(parameters, values[1])}";
         }
 
         /// <summary>
@@ -159,8 +166,8 @@ namespace Common.Service.Pager.Helper
         /// <param name="order">排序规则</param>
         public static string ParserOrder(Order order) => order.Sequence switch
         {
-            OrderSequence.ASC => $"{order.Field} ASC",
-            OrderSequence.DESC => $"{order.Field} DESC",
+            OrderSequence.ASC => $"{CheckField(order.Field)} ASC",
+            OrderSequence.DESC => $"{CheckField(order.Field)} DESC",
             _ => throw new NotImplementedException("不支持此操作"),
         };
 
@@ -170,8 +177,18 @@ namespace Common.Service.Pager.Helper
         static string[] SplitValues(string value) => value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
         /// <summary>
-        /// 转义单引号防止 SQL 注入
+        /// 加入参数值，返回其 {n} 占位
         /// </summary>
-        static string EscapeLikeValue(string value) => value.Replace("'", "''");
+        static string AddParameter(List<object> parameters, string value)
+        {
+            parameters.Add(value);
+
+            return $"{{{parameters.Count - 1}}}";
+        }
+
+        /// <summary>
+        /// 字段名只接受标识符（可带表名前缀），防止 SQL 注入
+        /// </summary>
+        static string CheckField(string field) => Regex.IsMatch(field, @"^\w+(\.\w+)*$") ? field : throw new ArgumentException($"字段名无效: {field}", nameof(field));
     }
 }
