@@ -88,6 +88,12 @@ namespace Common.Service.Interceptors
             var failure = eventData.Exception.Message;
             foreach (var item in context.ChangeTracker.Entries<AuditEntity>())
             {
+                // 只标记本次保存失败的实体，未改动的只读实体保持原样
+                if (item.State == EntityState.Unchanged)
+                {
+                    continue;
+                }
+
                 var vo = item.Entity;
                 vo.UpdateAt = now;
                 vo.UpdateBy = user;

@@ -63,12 +63,16 @@ public class AuditTests
     {
         var service = ItemContext.CreateService();
         var first = new Item { Name = "a" };
+        var other = new Item { Name = "c" };
         service.Repository.Add(first);
+        service.Repository.Add(other);
         var duplicate = new Item { Id = first.Id, Name = "dup" };
         service.Repository.DbContext.ChangeTracker.Clear();
+        var read = service.Repository.DbContext.Set<Item>().Single(i => i.Id == other.Id);
 
         var error = Assert.Throws<DbUpdateException>(() => service.Repository.Add(duplicate));
         Assert.Equal(error.Message, duplicate.Remark);
+        Assert.Null(read.Remark);
         Assert.Empty(service.Repository.DbContext.ChangeTracker.Entries());
         Assert.Equal(1, service.Repository.Add(new Item { Name = "b" }));
     }
