@@ -302,7 +302,14 @@ namespace Common.Net.Http
          }
          catch
          {
-            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+            try
+            {
+               context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+            }
+            catch
+            {
+               // Headers can already be sent or the response closed by the handler or the client.
+            }
          }
          finally
          {
@@ -328,7 +335,14 @@ namespace Common.Net.Http
          }
          catch
          {
-            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+            try
+            {
+               context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+            }
+            catch
+            {
+               // Headers can already be sent or the response closed by the handler or the client.
+            }
          }
          finally
          {

@@ -28,7 +28,15 @@ public class HttpTests
     {
         var prefix = $"http://127.0.0.1:{FreePort()}/";
         using var server = new HttpServer { Prefixes = [prefix] };
-        server.Get += (_, c, data) => Answer(c, "get:" + c.Request.Url!.AbsolutePath);
+        server.Get += (_, c, data) =>
+        {
+            Answer(c, "get:" + c.Request.Url!.AbsolutePath);
+            if (c.Request.Url.AbsolutePath == "/fails-late")
+            {
+                c.Response.Close();
+                throw new InvalidOperationException("handler failed after writing");
+            }
+        };
         server.Post += (_, c, data) => Answer(c, "post:" + c.Request.ContentType + ":" + data);
         server.Put += (_, c, data) => Answer(c, "put:" + data);
         server.Delete += (_, c, data) => Answer(c, "delete:" + data);
@@ -54,6 +62,10 @@ public class HttpTests
         Assert.Contains("PATCH", options.Headers.GetValues("Access-Control-Allow-Methods").Single());
         using var failed = await client.Client.PatchAsync("items", new StringContent("x"));
         Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        using var late = await client.GetAsync("fails-late");
+        Assert.Equal("get:/fails-late", await late.Content.ReadAsStringAsync());
+        using var after = await client.GetAsync("after");
+        Assert.Equal("get:/after", await after.Content.ReadAsStringAsync());
         server.Stop();
         Assert.False(server.IsRunning);
     }
