@@ -32,7 +32,11 @@ public class TcpClient : IDisposable
     /// 已連線事件（主動或被動成功）
     /// </summary>
     public event ConnectedHandler? Connected;
-    internal void OnConnected(TcpClient client) => Connected?.Invoke(client);
+    internal void OnConnected(TcpClient client)
+    {
+        Volatile.Write(ref _connectedState, 1);
+        Connected?.Invoke(client);
+    }
     /// <summary>
     /// 已斷線事件處理器
     /// </summary>
@@ -269,8 +273,9 @@ public class TcpClient : IDisposable
     public void Disconnect()
     {
         // Captured before closing so the event reflects whether this call ends a live connection;
-        // if the instance was never connected, no Disconnected is raised.
-        var wasConnected = IsConnected;
+        // if the instance was never connected, no Disconnected is raised. A failed send or receive
+        // has already turned Socket.Connected false, so the flag set by OnConnected counts too.
+        var wasConnected = (Interlocked.Exchange(ref _connectedState, 0) == 1) | IsConnected;
         Client?.SafeClose();
         if (wasConnected)
         {
@@ -642,6 +647,11 @@ public class TcpClient : IDisposable
     /// ReceiveAsync and the server's per-client loops.
     /// </summary>
     private int _receiveLoopState;
+
+    /// <summary>
+    /// 1 from OnConnected until Disconnect; lets Disconnect raise Disconnected after a socket error.
+    /// </summary>
+    private int _connectedState;
 
     /// <summary>
     /// Atomically moves 0 to 1 and returns true only for the caller that won, so two threads cannot

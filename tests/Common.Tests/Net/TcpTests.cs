@@ -85,6 +85,25 @@ public class TcpTests
     }
 
     [Fact]
+    public async Task ResetByThePeerRaisesDisconnected()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var disconnected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var client = new TcpClient { RemoteEndPoint = listener.LocalEndpoint };
+        client.Disconnected += _ => disconnected.TrySetResult(true);
+        client.ConnectAndReceive();
+        using var peer = listener.AcceptSocket();
+        listener.Stop();
+
+        peer.LingerState = new LingerOption(true, 0);
+        peer.Close();
+
+        Assert.True(await Within(disconnected.Task));
+        Assert.False(client.IsConnected);
+    }
+
+    [Fact]
     public void ConnectWhereNothingListensThrowsWithoutConnected()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
