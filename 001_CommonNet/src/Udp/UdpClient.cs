@@ -85,12 +85,17 @@ namespace Common.Net.Udp
         /// <summary>接收到数据时触发。</summary>
         public event ReceivedHandler Received;
 
-        internal void OnConnected(UdpClient client) => Connected?.Invoke(client);
+        internal void OnConnected(UdpClient client)
+        {
+            Volatile.Write(ref _connectedState, 1);
+            Connected?.Invoke(client);
+        }
         internal void OnDisconnected(UdpClient client) => Disconnected?.Invoke(client);
         internal void OnSent(UdpClient client, byte[] data) => Sent?.Invoke(client, data);
         internal void OnReceived(UdpClient client, byte[] data) => Received?.Invoke(client, data);
 
         private int _receiveLoopState; // 0 = 当前无接收循环，1 = 已有一个接收循环
+        private int _connectedState; // 1 = 已触发 Connected 且尚未 Disconnect（收发出错后 Socket.Connected 已为 false）
 
         /// <summary>
         /// 阻塞建立逻辑连接（基于 Socket.Connect + 超时控制）。
@@ -215,7 +220,7 @@ namespace Common.Net.Udp
         /// </summary>
         public void Disconnect()
         {
-            bool wasConnected = IsConnected;
+            bool wasConnected = (Interlocked.Exchange(ref _connectedState, 0) == 1) | IsConnected;
             Client?.SafeClose();
             if (wasConnected)
             {
@@ -429,7 +434,9 @@ namespace Common.Net.Udp
             try
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
-                int receivedLength = await Client.ReceiveAsync(receiveBuffer, SocketFlags.None).ConfigureAwait(false);
+                // 异步接收不受 Socket.ReceiveTimeout 约束，用取消标记实现同样的超时（0 与 -1 为无限等待）。
+                using var cts = ReceiveTimeout > 0 ? new CancellationTokenSource(ReceiveTimeout) : new CancellationTokenSource();
+                int receivedLength = await Client.ReceiveAsync(receiveBuffer, SocketFlags.None, cts.Token).ConfigureAwait(false);
                 byte[] received = CreateReceived(receiveBuffer, receivedLength);
                 if (received is not null)
                 {

@@ -196,7 +196,7 @@ namespace Common.Net.Udp
             }
             catch
             {
-                Stop();
+                // 单次发送失败只影响这个目标，服务与其他来源的接收照常进行。
                 return false;
             }
         }
@@ -229,7 +229,7 @@ namespace Common.Net.Udp
             }
             catch
             {
-                await StopAsync().ConfigureAwait(false);
+                // 单次发送失败只影响这个目标，服务与其他来源的接收照常进行。
                 return false;
             }
         }
@@ -380,7 +380,9 @@ namespace Common.Net.Udp
             try
             {
                 var receiveBuffer = new byte[ReceiveBufferSize];
-                var result = await Server.ReceiveFromAsync(receiveBuffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0)).ConfigureAwait(false);
+                // 异步接收不受 Socket.ReceiveTimeout 约束，用取消标记实现同样的超时（0 与 -1 为无限等待）。
+                using var cts = ReceiveTimeout > 0 ? new CancellationTokenSource(ReceiveTimeout) : new CancellationTokenSource();
+                var result = await Server.ReceiveFromAsync(receiveBuffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), cts.Token).ConfigureAwait(false);
                 var received = CreateReceived(receiveBuffer, result.ReceivedBytes);
 
                 if (received is not null)
