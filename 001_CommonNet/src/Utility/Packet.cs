@@ -289,7 +289,8 @@ namespace Common.Net.Utility
 
                     if (packetRawLength > _maxPacketSize)
                     {
-                        cursor = startAbs + 1;
+                        // 无起始标志时整帧丢弃到结束标志之后，避免逐字节重扫后把超长帧的尾部当作完整包输出
+                        cursor = _startFlag.IsEmpty ? endAbs : startAbs + 1;
                         continue;
                     }
 
