@@ -348,6 +348,13 @@ public class TcpServer : IDisposable
         };
         lock (Clients)
         {
+            // Stop may have cleared Clients while this socket was being accepted; such a socket is
+            // closed here, and the receive loop started for it returns at once.
+            if (!IsRunning)
+            {
+                socket.SafeClose();
+                return tcpClient;
+            }
             Clients.Add(tcpClient);
         }
         // Accepted fires before the receive loop starts, since callers start it after this
