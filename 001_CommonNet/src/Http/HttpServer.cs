@@ -163,11 +163,11 @@ namespace Common.Net.Http
 
          try
          {
-            var hilo = new Thread(AcceptLoop)
+            var acceptThread = new Thread(AcceptLoop)
             {
                IsBackground = true
             };
-            hilo.Start();
+            acceptThread.Start();
          }
          catch
          {
