@@ -367,26 +367,26 @@ namespace Common.Net.Utility
             int startLen = _startFlag.Length;
             int endLen = _endFlag.Length;
 
-            foreach (int max in _validLengths)
+            foreach (int validLength in _validLengths)
             {
-                if (startAbs + max > bufLen)
+                if (startAbs + validLength > bufLen)
                     continue;
 
                 if (!_endFlag.IsEmpty)
                 {
-                    int endIndex = max - startLen - endLen;
+                    int endIndex = validLength - startLen - endLen;
                     if (endIndex >= 0 && endIndex <= contentSpan.Length - endLen)
                     {
                         if (contentSpan.Slice(endIndex, endLen).SequenceEqual(_endFlag.Span))
                         {
-                            endAbs = startAbs + max;
+                            endAbs = startAbs + validLength;
                             return true;
                         }
                     }
                 }
                 else
                 {
-                    endAbs = startAbs + max;
+                    endAbs = startAbs + validLength;
                     return true;
                 }
             }
