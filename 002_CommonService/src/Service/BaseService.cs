@@ -210,8 +210,8 @@ namespace Common.Service.Service
         {
             ValidateDto(dto, nameof(Add));
 
-            var e = Mapper.Map<Entity>(dto);
-            return Repository.Add(e);
+            var entity = Mapper.Map<Entity>(dto);
+            return Repository.Add(entity);
         }
 
         /// <summary>
@@ -223,8 +223,8 @@ namespace Common.Service.Service
         {
             await ValidateDtoAsync(dto, nameof(Add)).ConfigureAwait(false);
 
-            var e = Mapper.Map<Entity>(dto);
-            return await Repository.AddAsync(e).ConfigureAwait(false);
+            var entity = Mapper.Map<Entity>(dto);
+            return await Repository.AddAsync(entity).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -241,8 +241,8 @@ namespace Common.Service.Service
 
             ValidateDtos(dtos, nameof(Add));
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return Repository.Add(e);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return Repository.Add(entities);
         }
 
         /// <summary>
@@ -259,8 +259,8 @@ namespace Common.Service.Service
 
             await ValidateDtosAsync(dtos, nameof(Add)).ConfigureAwait(false);
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return await Repository.AddAsync(e).ConfigureAwait(false);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return await Repository.AddAsync(entities).ConfigureAwait(false);
         }
         #endregion Add
 
@@ -274,8 +274,8 @@ namespace Common.Service.Service
         {
             ValidateDto(dto, nameof(Update));
 
-            var e = Mapper.Map<Entity>(dto);
-            return Repository.Update(e);
+            var entity = Mapper.Map<Entity>(dto);
+            return Repository.Update(entity);
         }
 
         /// <summary>
@@ -287,8 +287,8 @@ namespace Common.Service.Service
         {
             await ValidateDtoAsync(dto, nameof(Update)).ConfigureAwait(false);
 
-            var e = Mapper.Map<Entity>(dto);
-            return await Repository.UpdateAsync(e).ConfigureAwait(false);
+            var entity = Mapper.Map<Entity>(dto);
+            return await Repository.UpdateAsync(entity).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -305,8 +305,8 @@ namespace Common.Service.Service
 
             ValidateDtos(dtos, nameof(Update));
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return Repository.Update(e);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return Repository.Update(entities);
         }
 
         /// <summary>
@@ -323,8 +323,8 @@ namespace Common.Service.Service
 
             await ValidateDtosAsync(dtos, nameof(Update)).ConfigureAwait(false);
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return await Repository.UpdateAsync(e).ConfigureAwait(false);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return await Repository.UpdateAsync(entities).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -337,10 +337,10 @@ namespace Common.Service.Service
         {
             ValidateDto(dto, nameof(Update));
 
-            var e = Mapper.Map<Entity>(dto);
+            var entity = Mapper.Map<Entity>(dto);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return Repository.Update(e, expressions);
+            return Repository.Update(entity, expressions);
         }
 
         /// <summary>
@@ -353,10 +353,10 @@ namespace Common.Service.Service
         {
             await ValidateDtoAsync(dto, nameof(Update)).ConfigureAwait(false);
 
-            var e = Mapper.Map<Entity>(dto);
+            var entity = Mapper.Map<Entity>(dto);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return await Repository.UpdateAsync(e, expressions).ConfigureAwait(false);
+            return await Repository.UpdateAsync(entity, expressions).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -374,10 +374,10 @@ namespace Common.Service.Service
 
             ValidateDtos(dtos, nameof(Update));
 
-            var e = Mapper.Map<List<Entity>>(dtos);
+            var entities = Mapper.Map<List<Entity>>(dtos);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return Repository.Update(e, expressions);
+            return Repository.Update(entities, expressions);
         }
 
         /// <summary>
@@ -395,10 +395,10 @@ namespace Common.Service.Service
 
             await ValidateDtosAsync(dtos, nameof(Update)).ConfigureAwait(false);
 
-            var e = Mapper.Map<List<Entity>>(dtos);
+            var entities = Mapper.Map<List<Entity>>(dtos);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return await Repository.UpdateAsync(e, expressions).ConfigureAwait(false);
+            return await Repository.UpdateAsync(entities, expressions).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -501,10 +501,10 @@ namespace Common.Service.Service
         {
             ValidateDto(dto, nameof(Update));
 
-            var e = Mapper.Map<Entity>(dto);
+            var entity = Mapper.Map<Entity>(dto);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return Repository.UpdateWithout(e, expressions);
+            return Repository.UpdateWithout(entity, expressions);
         }
 
         /// <summary>
@@ -517,10 +517,10 @@ namespace Common.Service.Service
         {
             await ValidateDtoAsync(dto, nameof(Update)).ConfigureAwait(false);
 
-            var e = Mapper.Map<Entity>(dto);
+            var entity = Mapper.Map<Entity>(dto);
 
             var expressions = MapExpressions(whereExpressionDtos);
-            return await Repository.UpdateWithoutAsync(e, expressions).ConfigureAwait(false);
+            return await Repository.UpdateWithoutAsync(entity, expressions).ConfigureAwait(false);
         }
         #endregion Update
 
@@ -534,8 +534,8 @@ namespace Common.Service.Service
         {
             ValidateDto(dto, nameof(Delete));
 
-            var e = Mapper.Map<Entity>(dto);
-            return Repository.Delete(e);
+            var entity = Mapper.Map<Entity>(dto);
+            return Repository.Delete(entity);
         }
 
         /// <summary>
@@ -547,8 +547,8 @@ namespace Common.Service.Service
         {
             await ValidateDtoAsync(dto, nameof(Delete)).ConfigureAwait(false);
 
-            var e = Mapper.Map<Entity>(dto);
-            return await Repository.DeleteAsync(e).ConfigureAwait(false);
+            var entity = Mapper.Map<Entity>(dto);
+            return await Repository.DeleteAsync(entity).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -565,8 +565,8 @@ namespace Common.Service.Service
 
             ValidateDtos(dtos, nameof(Delete));
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return Repository.Delete(e);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return Repository.Delete(entities);
         }
 
         /// <summary>
@@ -583,8 +583,8 @@ namespace Common.Service.Service
 
             await ValidateDtosAsync(dtos, nameof(Delete)).ConfigureAwait(false);
 
-            var e = Mapper.Map<List<Entity>>(dtos);
-            return await Repository.DeleteAsync(e).ConfigureAwait(false);
+            var entities = Mapper.Map<List<Entity>>(dtos);
+            return await Repository.DeleteAsync(entities).ConfigureAwait(false);
         }
 
         /// <summary>
